@@ -93,7 +93,7 @@ public class Terminal : MonoBehaviour
         ConsoleCommand command;
         if (args.Length == 0) return;
         if (!Commands.TryGetValue(args[0].ToLowerInvariant(), out command)) { AddString("Unknown command: " + args[0]); return; }
-        command.m_action(new ConsoleEventArgs { Args = args, Context = this });
+        lock (ZNet.MainThread) command.m_action(new ConsoleEventArgs { Args = args, Context = this });
     }
 }
 
