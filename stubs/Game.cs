@@ -73,7 +73,7 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly ConsoleEvent m_action;
+        internal readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {

@@ -120,9 +120,9 @@ public class ZNet : MonoBehaviour
 
 public class ZNetScene : MonoBehaviour
 {
-    public static ZNetScene instance;
-
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+    }
 }
 
 public class ZNetPeer
