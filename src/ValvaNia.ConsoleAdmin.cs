@@ -384,9 +384,9 @@ namespace Dordetor.UnifiedSkills
             }
 
             // Inspect selects every finite record. Every other bulk action selects only records
-            // whose finite level is below 0. The list is ordered by numeric skill ID so output is
+            // whose finite level is above 0. The list is ordered by numeric skill ID so output is
             // stable between calls.
-            var ordered = entries.Where(entry => entry.Value != null && !float.IsNaN(entry.Value.m_level) && !float.IsInfinity(entry.Value.m_level) && (action == "inspect" || entry.Value.m_level < 0f)).OrderBy(entry => (int)entry.Key).ToList();
+            var ordered = entries.Where(entry => entry.Value != null && !float.IsNaN(entry.Value.m_level) && !float.IsInfinity(entry.Value.m_level) && (action == "inspect" || entry.Value.m_level > 0f)).OrderBy(entry => (int)entry.Key).ToList();
             int changed = 0;
             int failed = 0;
             var parts = new List<string>();

@@ -36,27 +36,27 @@ namespace Tests
         public void PreviewChangesNothing()
         {
             string[] output = Run(false, "kskills preview me", "kskills preview me Run", "kskills inspect me");
-            Assert.Contains("kskills preview on Alice: 2 records; changed 0, failed 0. Axes[7]=-8, Run[102]=-12.5", output);
+            Assert.Contains("kskills preview on Alice: 1 records; changed 0, failed 0. Swords[1]=37", output);
             Assert.Contains("Preview: reset Run (ID 102) on Alice: -12.5 -> 0 (NO change made).", output);
             Assert.Contains(Inspect + "Swords[1]=37, Axes[7]=-8, Run[102]=-12.5", output);
         }
 
         [Fact]
-        public void HalfHalvesTheNegativeRecords()
+        public void HalfHalvesThePositiveRecords()
         {
             string[] output = Run(false, "kskills half me", "kskills inspect me");
-            Assert.Contains("kskills half on Alice: 2 records; changed 2, failed 0. Axes[7]:-8->-4, Run[102]:-12.5->-6.25", output);
-            Assert.Contains(Inspect + "Swords[1]=37, Axes[7]=-4, Run[102]=-6.25", output);
+            Assert.Contains("kskills half on Alice: 1 records; changed 1, failed 0. Swords[1]:37->18.5", output);
+            Assert.Contains(Inspect + "Swords[1]=18.5, Axes[7]=-8, Run[102]=-12.5", output);
         }
 
         [Fact]
-        public void ResetZeroesOneSkillAloneOrTheNegativeRecords()
+        public void ResetZeroesOneSkillAloneOrThePositiveRecords()
         {
-            string[] output = Run(false, "kskills reset me Swords", "kskills inspect me", "kskills reset me", "kskills inspect me");
-            Assert.Contains("Reset ONLY Swords (ID 1) on Alice: 37 -> 0. Other skills unchanged.", output);
-            Assert.Contains(Inspect + "Swords[1]=0, Axes[7]=-8, Run[102]=-12.5", output);
-            Assert.Contains("kskills reset on Alice: 2 records; changed 2, failed 0. Axes[7]:-8->0, Run[102]:-12.5->0", output);
-            Assert.Contains(Inspect + "Swords[1]=0, Axes[7]=0, Run[102]=0", output);
+            string[] output = Run(false, "kskills reset me Run", "kskills inspect me", "kskills reset me", "kskills inspect me");
+            Assert.Contains("Reset ONLY Run (ID 102) on Alice: -12.5 -> 0. Other skills unchanged.", output);
+            Assert.Contains(Inspect + "Swords[1]=37, Axes[7]=-8, Run[102]=0", output);
+            Assert.Contains("kskills reset on Alice: 1 records; changed 1, failed 0. Swords[1]:37->0", output);
+            Assert.Contains(Inspect + "Swords[1]=0, Axes[7]=-8, Run[102]=0", output);
         }
 
         [Fact]

@@ -52,8 +52,8 @@ namespace Tests
                 alice.Type("kskills reset Bob Run");
                 alice.Type("kskills set " + uid + " Axes 3");
                 alice.Type("kskills inspect Bob");
-                alice.WaitFor("Remote set completed [#4]: Set Axes (7) -3 -> 3 for Bob");
-                alice.WaitFor("Remote inspect completed [#5]: kskills inspect on Bob: 3 records; changed 0, failed 0. Swords[1]=20, Axes[7]=3, Run[102]=0");
+                alice.WaitFor("Remote set completed [#4]: Set Axes (7) -6 -> 3 for Bob");
+                alice.WaitFor("Remote inspect completed [#5]: kskills inspect on Bob: 3 records; changed 0, failed 0. Swords[1]=10, Axes[7]=3, Run[102]=0");
             }
         }
 
