@@ -361,7 +361,7 @@ namespace Dordetor.UnifiedSkills
                 // The message reports the level returned by TrySetSkillLevel, not the requested
                 // one.
                 if (!ValvaNia.Instance.TrySetSkillLevel(skills, resolved.Key, requested, out newLevel)) return "Balrond rejected set; no change made.";
-                return "Set " + DordetorSkillSorting.GetSkillDisplayName(resolved.Value) + " (" + (int)resolved.Key + ") " + F(old) + " -> " + F(newLevel) + " for " + SafeName(player);
+                return "Set " + DordetorSkillSorting.GetSkillDisplayName(resolved.Value) + " (" + (int)resolved.Key + ") " + FormatLevel(old) + " -> " + FormatLevel(newLevel) + " for " + SafeName(player);
             }
             // With a skill given, reset and preview touch one skill. Without one they fall through
             // to the bulk path below.
@@ -373,12 +373,12 @@ namespace Dordetor.UnifiedSkills
                 float old = resolved.Value.m_level;
                 if (float.IsNaN(old) || float.IsInfinity(old)) return "Invalid stored skill level; no change made.";
                 string label = DordetorSkillSorting.GetSkillDisplayName(resolved.Value) + " (ID " + (int)resolved.Key + ")";
-                if (action == "preview") return "Preview: reset " + label + " on " + SafeName(player) + ": " + F(old) + " -> 0 (NO change made).";
+                if (action == "preview") return "Preview: reset " + label + " on " + SafeName(player) + ": " + FormatLevel(old) + " -> 0 (NO change made).";
                 // Nothing is written when the level is already 0.
                 if (old == 0f) return "Skill " + label + " on " + SafeName(player) + " is already at 0; no change made.";
                 float newSingleLevel;
                 if (!ValvaNia.Instance.TrySetSkillLevel(skills, resolved.Key, 0f, out newSingleLevel)) return "Balrond rejected reset of " + label + "; no change made.";
-                string singleResult = "Reset ONLY " + label + " on " + SafeName(player) + ": " + F(old) + " -> " + F(newSingleLevel) + ". Other skills unchanged.";
+                string singleResult = "Reset ONLY " + label + " on " + SafeName(player) + ": " + FormatLevel(old) + " -> " + FormatLevel(newSingleLevel) + ". Other skills unchanged.";
                 ValvaNia.Instance.AdminLog(singleResult);
                 return singleResult;
             }
@@ -398,10 +398,10 @@ namespace Dordetor.UnifiedSkills
                     // Example: a level of 37 is halved to a requested 18.5.
                     float requested = action == "reset" ? 0f : old * 0.5f;
                     float newLevel;
-                    if (ValvaNia.Instance.TrySetSkillLevel(skills, entry.Key, requested, out newLevel)) { changed++; parts.Add(entry.Key + "[" + (int)entry.Key + "]:" + F(old) + "->" + F(newLevel)); }
+                    if (ValvaNia.Instance.TrySetSkillLevel(skills, entry.Key, requested, out newLevel)) { changed++; parts.Add(entry.Key + "[" + (int)entry.Key + "]:" + FormatLevel(old) + "->" + FormatLevel(newLevel)); }
                     else failed++;
                 }
-                else if (parts.Count < 24) parts.Add(entry.Key + "[" + (int)entry.Key + "]=" + F(old));
+                else if (parts.Count < 24) parts.Add(entry.Key + "[" + (int)entry.Key + "]=" + FormatLevel(old));
             }
             // Counts refer to the selected records, not to every skill on the character.
             string result = "kskills " + action + " on " + SafeName(player) + ": " + ordered.Count + " records; changed " + changed + ", failed " + failed + ". " + string.Join(", ", parts.Take(24).ToArray());
@@ -498,6 +498,6 @@ namespace Dordetor.UnifiedSkills
         /// Up to three decimals with the invariant culture. For example, 18.5 gives "18.5" and
         /// 1.23456 gives "1.235".
         /// </summary>
-        private static string F(float value) { return value.ToString("0.###", CultureInfo.InvariantCulture); }
+        private static string FormatLevel(float value) { return value.ToString("0.###", CultureInfo.InvariantCulture); }
     }
 }
