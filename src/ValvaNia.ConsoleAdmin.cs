@@ -163,10 +163,10 @@ namespace Dordetor.UnifiedSkills
                 var isAdmin = AccessTools.Method(typeof(ZNet), "PlayerIsAdmin", new[] { typeof(long) });
                 if (isAdmin != null && isAdmin.ReturnType == typeof(bool))
                     return (bool)isAdmin.Invoke(ZNet.instance, new object[] { sender });
-                var ip = AccessTools.Method(typeof(ZNet), "IsAdmin", new[] { typeof(string) });
-                if (ip == null || ip.ReturnType != typeof(bool)) return false;
+                var isAdminByHost = AccessTools.Method(typeof(ZNet), "IsAdmin", new[] { typeof(string) });
+                if (isAdminByHost == null || isAdminByHost.ReturnType != typeof(bool)) return false;
                 string host = peer.m_rpc?.GetSocket()?.GetHostName();
-                return !string.IsNullOrWhiteSpace(host) && (bool)ip.Invoke(ZNet.instance, new object[] { host });
+                return !string.IsNullOrWhiteSpace(host) && (bool)isAdminByHost.Invoke(ZNet.instance, new object[] { host });
             }
             catch (Exception e) { ValvaNia.Instance.AdminWarn("Admin authorization check unavailable (DENIED): " + e.Message); return false; }
         }
@@ -178,8 +178,8 @@ namespace Dordetor.UnifiedSkills
             if (action == "players")
             {
                 var names = new List<string>();
-                Player lp = Player.m_localPlayer;
-                string hostName = lp == null ? "Host" : SafeName(lp);
+                Player localPlayer = Player.m_localPlayer;
+                string hostName = localPlayer == null ? "Host" : SafeName(localPlayer);
                 names.Add("Host: " + hostName + " [me]");
                 foreach (var peer in ZNet.instance.GetPeers()) names.Add((peer.m_playerName ?? "(connecting)") + " [" + peer.m_uid.ToString(CultureInfo.InvariantCulture) + "]");
                 return "Connected characters: " + string.Join("; ", names.ToArray());
@@ -193,11 +193,11 @@ namespace Dordetor.UnifiedSkills
             {
                 // Set additionally requires the host-side config flag, whoever asks.
                 if (!ValvaNia.AllowHostTestSet.Value) return "kskills set is disabled on the host. Enable 'Allow Host Test Set Command' for testing.";
-                float dummy;
+                float parsedLevel;
                 // Parsed here only to validate. The original string travels to the target and is
                 // parsed again there with the invariant culture, so "1.5" is accepted and "1,5" is
                 // rejected.
-                if (string.IsNullOrWhiteSpace(skill) || skill.Length > 80 || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out dummy) || float.IsNaN(dummy) || float.IsInfinity(dummy))
+                if (string.IsNullOrWhiteSpace(skill) || skill.Length > 80 || !float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedLevel) || float.IsNaN(parsedLevel) || float.IsInfinity(parsedLevel))
                     return "Usage: kskills set <player> <existing skill ID/name> <finite raw level>.";
             }
 
@@ -297,9 +297,9 @@ namespace Dordetor.UnifiedSkills
             resolved = default(KeyValuePair<Skills.SkillType, Skills.Skill>);
             error = "";
             if (string.IsNullOrWhiteSpace(requested)) { error = "Specify an exact skill name or numeric ID."; return false; }
-            string q = requested.Trim();
+            string trimmed = requested.Trim();
             int numericId;
-            if (int.TryParse(q, NumberStyles.Integer, CultureInfo.InvariantCulture, out numericId))
+            if (int.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out numericId))
             {
                 foreach (var entry in entries)
                 {
@@ -308,7 +308,7 @@ namespace Dordetor.UnifiedSkills
                 error = "Skill ID " + numericId + " is not recorded on the target character. No change made.";
                 return false;
             }
-            string normalized = NormalizeSkillName(q);
+            string normalized = NormalizeSkillName(trimmed);
             // Input made only of punctuation or spaces normalizes to empty.
             if (normalized.Length == 0) { error = "Invalid skill name; no change made."; return false; }
             var matches = new List<KeyValuePair<Skills.SkillType, Skills.Skill>>();
@@ -322,7 +322,7 @@ namespace Dordetor.UnifiedSkills
             }
             if (matches.Count != 1)
             {
-                error = matches.Count == 0 ? "Skill not found on target: " + q + ". Use its numeric ID from kskills inspect <player>." : "Ambiguous skill name: " + q + ". Use its numeric skill ID from kskills inspect <player>.";
+                error = matches.Count == 0 ? "Skill not found on target: " + trimmed + ". Use its numeric ID from kskills inspect <player>." : "Ambiguous skill name: " + trimmed + ". Use its numeric skill ID from kskills inspect <player>.";
                 return false;
             }
             resolved = matches[0];
